@@ -34,7 +34,7 @@ internal sealed class ReleaseInstaller(HttpClient http, string root, string? dev
         if(!response.IsSuccessStatusCode)throw new InvalidOperationException("Les mises à jour sont indisponibles. Réessayez.");var stream=await response.Content.ReadAsStreamAsync(token);
         // The body is copied into memory under a 128 KiB cap before parsing. The cap is checked
         // before each write, so at most 131072 bytes are held.
-        await using(stream){using var bounded=new MemoryStream();var buffer=new byte[4096];int n;while((n=await stream.ReadAsync(buffer,token))>0){if(bounded.Length+n>131072)throw new InvalidOperationException("Manifest trop volumineux.");bounded.Write(buffer,0,n);}bounded.Position=0;var release=await JsonSerializer.DeserializeAsync<Release>(bounded,json,token);ReleaseManifestPolicy.Validate(release);return release;}
+        using(stream){using var bounded=new MemoryStream();var buffer=new byte[4096];int n;while((n=await stream.ReadAsync(buffer,token))>0){if(bounded.Length+n>131072)throw new InvalidOperationException("Manifest trop volumineux.");bounded.Write(buffer,0,n);}bounded.Position=0;var release=await JsonSerializer.DeserializeAsync<Release>(bounded,json,token);ReleaseManifestPolicy.Validate(release);return release;}
     }
     static bool RegularFile(string path)=>File.Exists(path)&&(File.GetAttributes(path)&FileAttributes.ReparsePoint)==0;
     /// <summary>
@@ -64,7 +64,7 @@ internal sealed class ReleaseInstaller(HttpClient http, string root, string? dev
     /// <summary>
     /// Size is compared first so a file of the wrong length is rejected without being hashed.
     /// </summary>
-    static async Task<bool> Matches(string directory,ReleaseFile file,CancellationToken token){if(!SafeFile(directory,file.Path))return false;var path=Path.Combine(directory,file.Path.Replace("/",Path.DirectorySeparatorChar.ToString()));if(new FileInfo(path).Length!=file.Size)return false;await using var stream=File.OpenRead(path);var hash=await SHA256.HashDataAsync(stream,token);return Convert.ToHexString(hash).Equals(file.Sha256,StringComparison.OrdinalIgnoreCase);}
+    static async Task<bool> Matches(string directory,ReleaseFile file,CancellationToken token){if(!SafeFile(directory,file.Path))return false;var path=Path.Combine(directory,file.Path.Replace("/",Path.DirectorySeparatorChar.ToString()));if(new FileInfo(path).Length!=file.Size)return false;using var stream=File.OpenRead(path);var hash=await SHA256.HashDataAsync(stream,token);return Convert.ToHexString(hash).Equals(file.Sha256,StringComparison.OrdinalIgnoreCase);}
     public async Task<InstalledRelease> Install(Release manifest, string key, IProgress<int>? progress, CancellationToken token)
     {
         ReleaseManifestPolicy.Validate(manifest);
@@ -91,7 +91,7 @@ internal sealed class ReleaseInstaller(HttpClient http, string root, string? dev
             if(!response.IsSuccessStatusCode)throw new InvalidOperationException("Téléchargement refusé. Réessayez.");
             using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);var source=await response.Content.ReadAsStreamAsync(token);
             // Reading stops as soon as more bytes than the declared size arrive.
-            await using(source){await using var target=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None);var buffer=new byte[128*1024];long count=0;while((read=await source.ReadAsync(buffer,token))>0){count+=read;if(count>file.Size)throw new InvalidOperationException("Taille de fichier incorrecte.");hash.AppendData(buffer,0,read);await target.WriteAsync(buffer.AsMemory(0,read),token);progress?.Report((int)Math.Clamp((done+count)*100/total,0,100));}
+            using(source){using var target=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None);var buffer=new byte[128*1024];long count=0;while((read=await source.ReadAsync(buffer,token))>0){count+=read;if(count>file.Size)throw new InvalidOperationException("Taille de fichier incorrecte.");hash.AppendData(buffer,0,read);await target.WriteAsync(buffer.AsMemory(0,read),token);progress?.Report((int)Math.Clamp((done+count)*100/total,0,100));}
                 // A short body fails here as well as a wrong hash.
                 if(count!=file.Size||!Convert.ToHexString(hash.GetHashAndReset()).Equals(file.Sha256,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("Vérification des fichiers échouée.");done+=count;}
         }

@@ -12,7 +12,7 @@ static class RpBoard {
     /// always uppercase; a lowercase value would never match.
     /// </summary>
     public const string FirmwareName = "MelnelioUSB-RP2350-USB-A-Mouse-v12.uf2";
-    public const string FirmwareHash = "F2A4EBCD70266C838914606A6BF5482D82F1E267ED463785DCDB5ED8D962B85A";
+    public const string FirmwareHash = "DE54A07C5D2BBE9BEB04B145A10EBBADB69804D06EA30C9469694D0C589B9F71";
 
     /// <summary>Reports whether a live RP HID interface identifies the expected CAFE/4005-4006 mouse runtime.</summary>
     public static bool RuntimeIdentity(string id) => Regex.IsMatch(id,
@@ -83,7 +83,7 @@ static class RpBoard {
         // exactly once and treat the inevitable IOException on that last close/dispose as success.
         int written = 0;
         try {
-            await using var output = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.Read, 16384, FileOptions.Asynchronous);
+            using var output = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.Read, 16384, FileOptions.Asynchronous);
             int offset = 0;
             while (offset < bytes.Length) {
                 // Example: 137728 bytes are written as 8 chunks of 16384 plus a final chunk of
@@ -105,9 +105,9 @@ static class RpBoard {
 
     /// <summary>Looks through present devices via SetupAPI for a hardware ID of the mouse runtime.</summary>
     public static bool Connected() {
-        nint set = SetupDiGetClassDevsW(nint.Zero, nint.Zero, nint.Zero, 0x00000006U);
+        nint set = SetupDiGetClassDevsW(0, 0, 0, 0x00000006U);
         // An invalid handle means enumeration failed; report "not connected" instead of throwing.
-        if (set == new nint(-1)) return false;
+        if (set == -1) return false;
         try {
             // Size must hold the struct size before enumeration, or SetupDiEnumDeviceInfo rejects
             // the call.
