@@ -48,10 +48,11 @@ sealed class LauncherWindow : Form {
         play.Enabled = false;
         SetState(T("Vérification de la licence…", "Checking licence…", "Comprobando la licencia…", "Проверка лицензии…"));
         try {
+            string licence = key.Text.Trim();
             var current = installer.ReadCurrent();
-            var release = await installer.Latest(key.Text.Trim(), current?.Manifest.Version ?? "", lifetime.Token);
+            var release = await installer.Latest(licence, current?.Manifest.Version ?? "", lifetime.Token);
             var progress = new Progress<int>(percent => SetState(T($"Téléchargement… {percent} %", $"Downloading… {percent}%", $"Descargando… {percent} %", $"Загрузка… {percent}%")));
-            var installed = release is not null ? await installer.Install(release, key.Text.Trim(), progress, lifetime.Token) : current;
+            var installed = release is not null ? await installer.Install(release, licence, progress, lifetime.Token) : current;
             if (installed is null) { SetState(T("Aucune version disponible.", "No version available.", "No hay ninguna versión disponible.", "Нет доступной версии."), true); return; }
             Process.Start(new ProcessStartInfo(Path.Combine(installed.Directory, installed.Manifest.Entrypoint)) { WorkingDirectory = installed.Directory, UseShellExecute = false });
             Close();

@@ -31,8 +31,8 @@ public sealed class ReleaseInstallerTests : IDisposable {
     static Release Manifest(string version, byte[] exe) => new(version, "ElveVio.exe", [new ReleaseFile("ElveVio.exe", exe.Length, Sha(exe))]);
     static HttpResponseMessage Answer(HttpStatusCode status, string body = "") => new(status) { Content = new StringContent(body) };
     static HttpResponseMessage Bytes(byte[] body) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(body) };
-    ReleaseInstaller Installer(Service service, string device = "") =>
-        new(new HttpClient(service) { BaseAddress = new Uri("http://service.test/") }, root, device == "" ? Device : device);
+    ReleaseInstaller Installer(Service service, string? device = null) =>
+        new(new HttpClient(service) { BaseAddress = new Uri("http://service.test/") }, root, device ?? Device);
 
     [Fact]
     public async Task LatestOffersTheReleaseWithDeviceKeyAndVersion() {
