@@ -7,11 +7,11 @@ namespace PrivaNia;
 
 /// <summary>Embedded mouse firmware for RP2350 boards in BOOT mode. Hash, BOOT identity and drive-root checks run before any copy.</summary>
 static class RpBoard {
+    public const string FirmwareName = "MelnelioUSB-RP2350-USB-A-Mouse-v12.uf2";
     /// <summary>
     /// Uppercase hex, because it is compared ordinally with Convert.ToHexString output, which is
     /// always uppercase; a lowercase value would never match.
     /// </summary>
-    public const string FirmwareName = "MelnelioUSB-RP2350-USB-A-Mouse-v12.uf2";
     public const string FirmwareHash = "DE54A07C5D2BBE9BEB04B145A10EBBADB69804D06EA30C9469694D0C589B9F71";
 
     /// <summary>Reports whether a live RP HID interface identifies the expected CAFE/4005-4006 mouse runtime.</summary>
